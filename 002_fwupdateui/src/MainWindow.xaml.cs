@@ -650,12 +650,18 @@ namespace fw_update_ui
         /// </summary>
         private void ButtonClicked_PerformUpdate(object sender, RoutedEventArgs e)
         {
-            var customDialog = new CustomDialog
+            bool destructive = false;
+            Window confirmDialog;
+            if (FwUpdater.updateChainIsDestructive(disk.Value.index, ref destructive) && destructive)
             {
-                Owner = this
-            };
+                confirmDialog = new DestructiveFirmwareUpdateConfirmDialog(CardProduct) { Owner = this };
+            }
+            else
+            {
+                confirmDialog = new FirmwareUpdateConfirmDialog(CardProduct) { Owner = this };
+            }
 
-            bool? result = customDialog.ShowDialog();
+            bool? result = confirmDialog.ShowDialog();
 
             if (result == false)
             {
