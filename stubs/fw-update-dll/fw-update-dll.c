@@ -12,6 +12,7 @@
  */
 #include <errno.h>
 #include <pthread.h>
+#include <stdatomic.h>
 #include <stdbool.h>
 #include <stddef.h>
 #include <stdint.h>
@@ -43,12 +44,12 @@ typedef struct {
     int read_only, nvme, destructive;
 } card_t;
 
-static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static disk_count_changed_f count_changed_cb;
-static update_finished_f finished_cb;
-static status_changed_f status_cb;
+/* Atomic, as the monitor thread reads them while the caller's thread sets them. */
+static _Atomic(disk_count_changed_f) count_changed_cb;
+static _Atomic(update_finished_f) finished_cb;
+static _Atomic(status_changed_f) status_cb;
+static atomic_int monitor_running;
 static pthread_t monitor_thread;
-static volatile int monitor_running;
 
 /* Without out: the number of non-empty lines of the cards file. With out: copies the non-empty
  * line at wanted into out and returns nonzero, or returns 0 when there is no such line. */
@@ -68,7 +69,7 @@ static uint32_t read_lines(uint32_t wanted, char *out, size_t out_size)
         if (out && count == wanted) {
             snprintf(out, out_size, "%s", line);
             fclose(f);
-            return count + 1;
+            return 1;
         }
         count++;
     }
@@ -76,12 +77,20 @@ static uint32_t read_lines(uint32_t wanted, char *out, size_t out_size)
     return out ? 0 : count;
 }
 
-static int parse_int(const char *s, long long min, long long max, long long *value)
+static int parse_int(const char *s, long min, long max, int *value)
 {
     char *end;
+    long parsed;
+
     errno = 0;
-    *value = strtoll(s, &end, 10);
-    return *s != '\0' && *end == '\0' && errno == 0 && *value >= min && *value <= max;
+    parsed = strtol(s, &end, 10);
+    *value = (int)parsed;
+    return *s != '\0' && *end == '\0' && errno == 0 && parsed >= min && parsed <= max;
+}
+
+static int parse_flag(const char *s, int *value)
+{
+    return parse_int(s, 0, 1, value);
 }
 
 /* Writes src NUL-terminated within size bytes, cutting what does not fit. */
@@ -96,7 +105,7 @@ static int get_card(uint32_t index, card_t *card)
     char line[1024];
     char *fields[FIELD_COUNT];
     char *rest = line;
-    long long v[FIELD_COUNT];
+    char *end;
     int n = 0;
 
     if (!read_lines(index, line, sizeof line))
@@ -105,33 +114,22 @@ static int get_card(uint32_t index, card_t *card)
         fields[n] = field;
     if (n != FIELD_COUNT || rest != NULL)
         return 0;
-    if (!parse_int(fields[3], 0, INT32_MAX, &v[3]) || !parse_int(fields[5], 0, 3, &v[5])
-        || !parse_int(fields[6], 0, 6, &v[6]))
+    if (!parse_int(fields[3], 0, INT32_MAX, &card->update_path_length)
+        || !parse_int(fields[5], 0, 3, &card->image_availability)
+        || !parse_int(fields[6], 0, 6, &card->form_factor)
+        || !parse_flag(fields[7], &card->upgrades) || !parse_flag(fields[8], &card->downgrades)
+        || !parse_flag(fields[9], &card->latest) || !parse_flag(fields[10], &card->incomplete)
+        || !parse_flag(fields[12], &card->read_only) || !parse_flag(fields[13], &card->nvme)
+        || !parse_flag(fields[14], &card->destructive))
         return 0;
-    for (int i = 7; i < FIELD_COUNT; i++)
-        if (i != 11 && !parse_int(fields[i], 0, 1, &v[i]))
-            return 0;
-    {
-        char *end;
-        errno = 0;
-        card->capacity = strtoull(fields[11], &end, 10);
-        if (fields[11][0] == '\0' || fields[11][0] == '-' || *end != '\0' || errno != 0)
-            return 0;
-    }
+    errno = 0;
+    card->capacity = strtoull(fields[11], &end, 10);
+    if (fields[11][0] == '\0' || fields[11][0] == '-' || *end != '\0' || errno != 0)
+        return 0;
     copy_text(card->serial, sizeof card->serial, fields[0]);
     copy_text(card->firmware, sizeof card->firmware, fields[1]);
     copy_text(card->firmware_latest, sizeof card->firmware_latest, fields[2]);
     copy_text(card->model, sizeof card->model, fields[4]);
-    card->update_path_length = (int)v[3];
-    card->image_availability = (int)v[5];
-    card->form_factor = (int)v[6];
-    card->upgrades = (int)v[7];
-    card->downgrades = (int)v[8];
-    card->latest = (int)v[9];
-    card->incomplete = (int)v[10];
-    card->read_only = (int)v[12];
-    card->nvme = (int)v[13];
-    card->destructive = (int)v[14];
     return 1;
 }
 
@@ -201,28 +199,22 @@ int fwu_on_windows11(void)
 
 void fwu_subscribe_to_disk_count_changed_event(disk_count_changed_f callback)
 {
-    pthread_mutex_lock(&lock);
     count_changed_cb = callback;
-    pthread_mutex_unlock(&lock);
 }
 
 void fwu_unsubscribe_from_disk_count_changed_event(void)
 {
-    fwu_subscribe_to_disk_count_changed_event(NULL);
+    count_changed_cb = NULL;
 }
 
 void fwu_subscribe_to_update_finished_event(update_finished_f callback)
 {
-    pthread_mutex_lock(&lock);
     finished_cb = callback;
-    pthread_mutex_unlock(&lock);
 }
 
 void fwu_subscribe_to_update_status_event(status_changed_f callback)
 {
-    pthread_mutex_lock(&lock);
     status_cb = callback;
-    pthread_mutex_unlock(&lock);
 }
 
 static void *monitor(void *first_count)
@@ -235,9 +227,7 @@ static void *monitor(void *first_count)
         uint32_t count = fwu_get_disk_count();
         if (count != last) {
             last = count;
-            pthread_mutex_lock(&lock);
             disk_count_changed_f callback = count_changed_cb;
-            pthread_mutex_unlock(&lock);
             if (callback)
                 callback(count);
         }
@@ -268,9 +258,7 @@ int fwu_stop_disk_monitor(void)
 
 static int finish_update(int success)
 {
-    pthread_mutex_lock(&lock);
     update_finished_f callback = finished_cb;
-    pthread_mutex_unlock(&lock);
     if (callback)
         callback(success != 0);
     return success;
@@ -286,9 +274,7 @@ int fwu_do_update(uint32_t index)
         return finish_update(0);
     for (int step = 1; step <= card.update_path_length; step++) {
         snprintf(message, sizeof message, "Update step %d of %d", step, card.update_path_length);
-        pthread_mutex_lock(&lock);
         status_changed_f callback = status_cb;
-        pthread_mutex_unlock(&lock);
         if (callback)
             callback(message);
     }
