@@ -39,6 +39,7 @@ namespace fw_update_ui
             {
                 MessageBox.Show("Failed to initialize the firmware updater!");
                 Current.Shutdown();
+                return;
             }
 
             // Subscriptions come before the monitor starts so its first events have listeners.

@@ -306,8 +306,12 @@ namespace fw_update_ui
 
                 if (success == true)
                 {
-                    SetCardStrings();
-                    SetCardImages();
+                    // Without a fresh handle the page keeps the strings and images set at SelectDisk.
+                    if (disk != null)
+                    {
+                        SetCardStrings();
+                        SetCardImages();
+                    }
                     ShowTab_UpdateSuccessful();
                     }
                 else
