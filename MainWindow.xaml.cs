@@ -198,7 +198,7 @@ namespace fw_update_ui
                 }
 
                 // For example, 6000 ms into a 15000 ms estimate gives 40.
-                int percent = (int)((float)i / (float)estimatedUpdateTime * 100);
+                int percent = (int)((float)i / estimatedUpdateTime * 100);
                 Thread.Sleep(progressStep);
                 worker.ReportProgress(percent);
             }
@@ -352,8 +352,8 @@ namespace fw_update_ui
         private void ShowTab_UpdateIncomplete()         { ShowTab(Page.UpdateIncomplete); }
         private void ShowTab_DiskInRomMode()            { ShowTab(Page.DiskInRomMode); }
         private void ShowTab_UpdateInProgress()         { ShowTab(Page.UpdateInProgress); }
-        private void ShowTab_UpdateSuccessful()         { ShowTab(Page.UpdateSuccessful); ; }
-        private void ShowTab_UpdateFailed()             { ShowTab(Page.UpdateFailed); ; }
+        private void ShowTab_UpdateSuccessful()         { ShowTab(Page.UpdateSuccessful); }
+        private void ShowTab_UpdateFailed()             { ShowTab(Page.UpdateFailed); }
 
         private void UpdateDeviceList()
         {
@@ -983,8 +983,7 @@ namespace fw_update_ui
                 size_name = "189x236";
             }
 
-            Uri uri = base_uri;
-            uri = new Uri(uri, string.Format("{0}/{0}-{1}@1x.png", image_name, size_name));
+            Uri uri = new Uri(base_uri, string.Format("{0}/{0}-{1}@1x.png", image_name, size_name));
 
             BitmapImage image;
 
@@ -1012,8 +1011,7 @@ namespace fw_update_ui
                     image_name = "unknown-cfexpress-type-b";
                 }
 
-                uri = base_uri;
-                uri = new Uri(uri, string.Format("{0}/{0}-{1}@1x.png", image_name, size_name));
+                uri = new Uri(base_uri, string.Format("{0}/{0}-{1}@1x.png", image_name, size_name));
                 try
                 {
                     image = new BitmapImage(uri);
