@@ -146,12 +146,10 @@ namespace fw_update_ui
                 return true;
             }
 
-            bool rv = true;
-
             // Free
             IsInitialized = false;
 
-            return rv;
+            return true;
         }
 
         public List<CFX_Disk> GetDisks()
